@@ -678,10 +678,10 @@ namespace SOLNOTEC.Devices
 
 
 				// Save the hub without its token.
-				Owner.save(this);
+				Owner.process(this);
 
 
-				Owner.onError?.Invoke(ap.lm(-2000595080) + Name + ap.lm(-2000592967) + Address + ap.lm(-2000595090) + Owner.pressText(this));
+				Owner.onError?.Invoke(ap.lm(-2000595080) + Name + ap.lm(-2000592967) + Address + ap.lm(-2000595090) + Owner.pressText(new[] { this }));
 
 
 				return false;
@@ -1057,7 +1057,7 @@ namespace SOLNOTEC.Devices
 
 					// The hub id is saved the first time it becomes known.
 					if (wasUnknown && this.HubId != string.Empty) {
-						this.Owner.save(this);
+						this.Owner.process(this);
 					}
 
 
@@ -1178,11 +1178,11 @@ namespace SOLNOTEC.Devices
 
 				if (this.GetOrAdd(id, () => new DirigeraLight(this, id)) is DirigeraLight light) {
 
-					light.UpdateLabel(label);
+					light.setBaseName(label);
 
-					light.updateMetadata(item);
+					light.setAttributes(item);
 
-                    light.updateAttributes(attributes);
+                    light.handleState(attributes);
 
 
 					this.setupIdentity(light, label, deviceModel, firmware, isReachable, discovered);
@@ -1191,18 +1191,18 @@ namespace SOLNOTEC.Devices
 
 				if (this.GetOrAdd(id, () => new DirigeraOutlet(this, id)) is DirigeraOutlet outlet) {
 
-					outlet.UpdateLabel(label);
+					outlet.setBaseName(label);
 
-					outlet.updateAttributes(attributes);
+					outlet.handleState(attributes);
 
 					this.setupIdentity(outlet, label, deviceModel, firmware, isReachable, discovered);
 				}
 			} else if (type == ap.lm(-2000598116) || categoryID == ap.lm(-2000598116)) {
 
 				if (this.GetOrAdd(id, () => new DirigeraBlind(this, id)) is DirigeraBlind blind) {
-					blind.UpdateLabel(label);
+					blind.BaseName = label;
 
-					blind.updateMetadata(item);
+					blind.updateCapabilities(item);
 
 					blind.updateAttributes(attributes);
 
@@ -1274,7 +1274,7 @@ namespace SOLNOTEC.Devices
 			
 			// the battery is a child device attached to a parent.
 			if (this.GetOrAdd(id, () => new DirigeraSensor(this, id, parentId, kind)) is DirigeraSensor sensor) {
-				sensor.updateMetadata(attributes);
+				sensor.handleState(attributes);
 
 				// Battery sensors, and sensors without a model, keep the model the sensor object
 				// gives itself.
@@ -1295,7 +1295,7 @@ namespace SOLNOTEC.Devices
 		{
 			// The name is reserved through the owner on every listing, so the owner can keep names
 			// unique.
-			device.Name = this.Owner.reserve(this, label);
+			device.Name = this.Owner.displayName(this, label);
 
 
 			if (model != string.Empty) {
@@ -1340,12 +1340,12 @@ namespace SOLNOTEC.Devices
 			}
 
 
-			device.UpdateLabel(label);
+			device.setScene(label);
 
-			device.updateType(scene.Value<string>(ap.lm(-2000599003)) ?? string.Empty);
+			device.setKind(scene.Value<string>(ap.lm(-2000599003)) ?? string.Empty);
 
 
-			device.Name = this.Owner.reserve(this, label);
+			device.Name = this.Owner.displayName(this, label);
 
 
 			discovered?.Add(id);
@@ -1421,7 +1421,7 @@ namespace SOLNOTEC.Devices
 
 			// Only devices already handed out.
 			if (exists) {
-				this.Owner.updateDevice(child);
+				this.Owner.update(child);
 			}
 		}
 
@@ -1634,7 +1634,7 @@ namespace SOLNOTEC.Devices
 							this.updateDevice(scene);
 						}
 
-                        this.Owner.hubChanged(this);
+                        this.Owner.add(this);
 
 					}
 
@@ -1679,7 +1679,7 @@ namespace SOLNOTEC.Devices
 					}
 
 
-					(device as DirigeraButton)?.localCommand();
+					(device as DirigeraButton)?.raisePressed();
 				}
 
 			} catch (Exception e) {
@@ -1699,7 +1699,7 @@ namespace SOLNOTEC.Devices
 			
 
 			// The owner is told even when the listing failed.
-			this.Owner.hubChanged(this);
+			this.Owner.add(this);
 		}
 
 		/// <summary>
@@ -1727,13 +1727,13 @@ namespace SOLNOTEC.Devices
 				}
 
 
-				(device as DirigeraLight)?.updateAttributes(attributes);
+				(device as DirigeraLight)?.handleState(attributes);
 
-				(device as DirigeraOutlet)?.updateAttributes(attributes);
+				(device as DirigeraOutlet)?.handleState(attributes);
 
 				(device as DirigeraBlind)?.updateAttributes(attributes);
 
-				(device as DirigeraSensor)?.updateMetadata(attributes);
+				(device as DirigeraSensor)?.handleState(attributes);
 
 
 				this.updateAvailable(device);

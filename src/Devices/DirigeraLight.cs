@@ -414,7 +414,7 @@ namespace SOLNOTEC.Devices
         {
             if (!attributes.HasValues) return; // don't send an empty message
 
-            Hub.QueueDeviceState(ID, attributes, TT);
+            Hub.enqueue(ID, attributes, TT);
         }
     }
 }

@@ -104,7 +104,7 @@ namespace SOLNOTEC.Devices
 
             attributes.Add(Constants.tokenIsOn, true);
 
-            Hub.QueueDeviceState(ID, attributes, 0);
+            Hub.enqueue(ID, attributes, 0);
         }
 
         public override void setOpen()
@@ -117,7 +117,7 @@ namespace SOLNOTEC.Devices
 
             attributes.Add(Constants.tokenIsOn, false);
 
-            Hub.QueueDeviceState(ID, attributes, 0);
+            Hub.enqueue(ID, attributes, 0);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"Set Press {Name}... function not implemented");
 
-            _Hub.SetScene(ID);
+            _Hub.enqueue(ID);
         }
     }
 }

@@ -73,7 +73,7 @@ namespace SOLNOTEC.Devices
 			foreach (var hub in Hubs)
 			{
 				// Hubs created later get the console in find.
-				hub.aih (console);
+				hub.updateConsole (console);
 			}
 		}
 
@@ -98,7 +98,7 @@ namespace SOLNOTEC.Devices
 					// so callers can tell a rejected token from a hub that gave no usable answer.
 					if (http.Outcome switch
 					{
-						HttpOutcome.Success => true,
+						HttpOutcome.Ok => (bool?) true,
 						HttpOutcome.Refused => false, _ => null
 					} is bool result) return result;
 				}
@@ -134,11 +134,11 @@ namespace SOLNOTEC.Devices
 					discover ();
 					foreach (var hub in Unsigned)
 					{
-						if (hub.aii ()) process (hub);
+						if (hub.Sign ()) process (hub);
 					}
 					foreach (var hub in Hubs.Where (h => h.isOnline))
 					{
-						if (hub.aik ()) hub.etz ();
+						if (hub.Discover ()) hub.AttemptListenStart ();
 					}
 				}
 				// Dispose can run during discovery; hubs gathered meanwhile are disposed here and
@@ -239,12 +239,12 @@ namespace SOLNOTEC.Devices
 				{
 					foreach (var h in Unsigned)
 					{
-						// Stored tokens not yet tied to a hub are tried first; the plain aii()
+						// Stored tokens not yet tied to a hub are tried first; the plain Sign()
 						// call runs only when that returns false.
-						if (h.aii (unassignedTokens ()) || h.aii ())
+						if (h.Reactivate (unassignedTokens ()) || h.Sign ())
 						{
 							process (h);
-							if (h.aik ()) h.etz ();
+							if (h.Discover ()) h.AttemptListenStart ();
 							list.Add (h);
 						}
 					}
@@ -270,14 +270,14 @@ namespace SOLNOTEC.Devices
 			set => browseSeconds = value;
 		}
 
-		public string pressText (IEnumerable<DirigeraHub> hubs) => $"Press the action buttons on {string.Join (", ", hubs.Select (h => h.aij ()))} to sign-in.";
+		public string pressText (IEnumerable<DirigeraHub> hubs) => $"Press the action buttons on {string.Join (", ", hubs.Select (h => h.Address))} to sign-in.";
 
 		/// <summary>
 		/// Returns a copy taken under sync, so callers can iterate while discovery changes hubList.
 		/// </summary>
 		public List<DirigeraHub> Hubs { get { lock (sync) return hubList.ToList (); } }
 
-		public List<DirigeraHub> Unsigned => Hubs.Where (h => h.aii ()).ToList ();
+		public List<DirigeraHub> Unsigned => Hubs.Where (h => ! h.isSigned).ToList ();
 
 		public List<string> Silent { get { lock (sync) return silentList.ToList (); } }
 
@@ -285,7 +285,7 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole? .Invoke ("SOLNOTECDirigera.Status()");
 			var hubs = Hubs;
-			var unsigned = hubs.Where (h => h.aii ()).ToList ();
+			var unsigned = hubs.Where (h => ! h.isSigned).ToList ();
 			var silent = Silent;
 			if (silent.Count > 0) onError? .Invoke ("No hub responded to mDNS discovery: " + string.Join (", ", silent));
 			if (hubs.Count == 0) onError? .Invoke ("No Dirigera hub found by console name or mDNS discovery."); else if (unsigned.Count > 0) onError? .Invoke ("Not signed in to some hubs, devices from other hubs are not available. " + pressText (unsigned));
@@ -364,17 +364,17 @@ namespace SOLNOTEC.Devices
 			DirigeraHub found;
 			// Matches by hub ID first, then by address; a known hub only has its address and port
 			// updated.
-			lock (sync) found = hubList.FirstOrDefault (h => h.aij (address)) ?? hubList.FirstOrDefault (h => h.Address == a);
+			lock (sync) found = hubList.FirstOrDefault (h => address != string.Empty && h.Host == address) ?? hubList.FirstOrDefault (h => h.Address == a);
 			if (found != null)
 			{
-				found.aih (address, a, port);
+				found.UpdateAddress (address, a, port);
 				return;
 			}
 			// The new hub is validated outside sync; the ID is checked again under the lock
 			// because another find may have added the same hub at a different address.
 			var hub = new DirigeraHub (this, address, a, port);
-			hub.aih (onConsole);
-			var validated = hub.aih (unassignedTokens ());
+			hub.updateConsole (onConsole);
+			var validated = hub.Activate (unassignedTokens ());
 			DirigeraHub foundID = null;
 			lock (sync)
 			{
@@ -390,7 +390,7 @@ namespace SOLNOTEC.Devices
 			if (validated && foundID == null && ! disposed) return;
 			onConsole? .Invoke ($"SOLNOTECDirigera.find({a}:{port}) discarded hub {(validated ? "duplicate" : "not validated")}");
 			hub.Dispose ();
-			foundID? .aih (address, a, port);
+			foundID? .UpdateAddress (address, a, port);
 		}
 
 		static bool isValidAddress (string address)
@@ -424,7 +424,7 @@ namespace SOLNOTEC.Devices
 					// stayed silent, or a stored token's hub ID is not among the known hubs.
 					if (Hubs.Count == 0 || Hubs.Any (h => ! h.isOnline) || needsDiscovery ()) discover ();
 					refresh = Hubs.Where (h => h.isOnline).ToList ();
-					foreach (var h in refresh) h.ail ();
+					foreach (var h in refresh) h.AttemptListenResume ();
 					isOnline = Hubs.Any (h => h.isOnline);
 				}
 				foreach (var h in refresh) add (h);
@@ -482,7 +482,7 @@ namespace SOLNOTEC.Devices
 		internal void add (DirigeraHub hub)
 		{
 			onConsole? .Invoke ($"SOLNOTECDirigera.add({hub}).");
-			foreach (var device in hub.ety ())
+			foreach (var device in hub.baseDevices ())
 			{
 				onConsole? .Invoke ($"SOLNOTECDirigera.add({device}).");
 				onAdd? .Invoke (device);
@@ -619,7 +619,7 @@ namespace SOLNOTEC.Devices
 			if (! hasStop) return;
 			Moving = "moveStop";
 			state = SOLNOTECMoveState.stopped;
-			Hub.aih (ID, new JObject
+			Hub.enqueue (ID, new JObject
 			{
 				{ "moving","moveStop" }
 			}, 0);
@@ -636,7 +636,7 @@ namespace SOLNOTEC.Devices
 			var target = (int) Math.Round ((1 - p) * 100);
 			// State stays unchanged when the target equals the current Level.
 			state = target > Level ? SOLNOTECMoveState.closing : target < Level ? SOLNOTECMoveState.opening : state;
-			Hub.aih (ID, new JObject
+			Hub.enqueue (ID, new JObject
 			{
 				{ "blindsLevel",target }
 			}, 0);

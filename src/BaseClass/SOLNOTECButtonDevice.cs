@@ -1,0 +1,10 @@
+namespace SOLNOTEC.BaseClass
+{
+	/// <summary>
+	/// A button the host can press.
+	/// </summary>
+	public class SOLNOTECButtonDevice : SOLNOTECBaseDevice
+	{
+		public virtual void setPress() { }
+	}
+}
