@@ -580,7 +580,7 @@ namespace SOLNOTEC.Devices
 				}
 				// When the report has no "moving" field, the previous value is kept.
 				if (moving != null) Moving = moving;
-				if (Moving == "moveUp" && Level > 0) state = SOLNOTECMoveState.opening; else if (Moving == "moveDown" && Level < 100) state = SOLNOTECMoveState.closing; else state = Level >= 100 ? SOLNOTECMoveState.opened : Level <= 0 ? SOLNOTECMoveState.closed : SOLNOTECMoveState.partiallyOpened;
+				if (Moving == "moveUp" && Level > 0) state = SOLNOTECMoveState.opening; else if (Moving == "moveDown" && Level < 100) state = SOLNOTECMoveState.closing; else state = Level >= 100 ? SOLNOTECMoveState.closed : Level <= 0 ? SOLNOTECMoveState.opened : SOLNOTECMoveState.partiallyOpened;
 				// isOn is true only in the closed state.
 				isOn = (state == SOLNOTECMoveState.closed);
 			}
