@@ -121,8 +121,8 @@ namespace SOLNOTEC.Tests
 		}
 
 		/// <summary>
-		/// Fails: updateAttributes maps a blind at rest the other way round from its position
-		/// (fully open is shown closed, fully closed opened), unlike the constructor and move().
+		/// A blind at rest shows the state of its position: level 0 is open, 100 closed, as in the
+		/// constructor and move().
 		/// </summary>
 		[Fact]
 		public void BlindAtRestShowsOpenedWhenFullyOpenAndClosedWhenFullyClosed()
