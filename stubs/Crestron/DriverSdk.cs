@@ -138,7 +138,5 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
 		public object Value { get; }
 
 		public static implicit operator DriverEntityValue(string value) => new DriverEntityValue(value);
-
-		public static implicit operator DriverEntityValue(bool value) => new DriverEntityValue(value);
 	}
 }
