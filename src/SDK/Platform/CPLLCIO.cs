@@ -47,15 +47,19 @@ namespace SOLNOTEC.SDK.Platform
 		/// </summary>
 		public Dictionary<string, string> errorLabels { get; } = new Dictionary<string, string>();
 
-		private void add(string kind, string id, string label, object value)
+		private ConfigurationItem add(string kind, string id, string label, object value)
 		{
 			onConsole?.Invoke($"CPLLCIO: {kind} {id}");
 
-			Args.Definition.Items.Add(new ConfigurationItem { Kind = kind, Id = id, Label = label, Value = value });
+			var item = new ConfigurationItem { Kind = kind, Id = id, Label = label, Value = value };
+
+			Args.Definition.Items.Add(item);
 
 			ids.Add(id);
 
 			lock (map) map[id] = value;
+
+			return item;
 		}
 
 		public void addStep(string id)
@@ -70,9 +74,7 @@ namespace SOLNOTEC.SDK.Platform
 
 		public void addString(string id, string label, string hint, string value, bool required, bool secret)
 		{
-			add("string", id, label, value);
-
-			var item = Args.Definition.Items[Args.Definition.Items.Count - 1];
+			var item = add("string", id, label, value);
 
 			item.Hint = hint;
 
