@@ -55,14 +55,16 @@ namespace SOLNOTEC.Tests
 		}
 
 		[Fact]
-		public void BrowseFindsHubAndLinkListsItSilent()
+		public void BrowseFindsHubAndLinkDiscardsTheSilentBrowsedHub()
 		{
 			var port = freePort();
 
 			var errors = new List<string>();
 
+			var trace = new List<string>();
+
 			using (var hub = new DirigeraHubStandIn(port, "tok", "hub-abc", "Test hub"))
-			using (var dirigera = new SOLNOTECDirigera { onError = m => { lock (errors) errors.Add(m); }, discoverySeconds = 1 })
+			using (var dirigera = new SOLNOTECDirigera { onError = m => { lock (errors) errors.Add(m); }, onConsole = m => { lock (trace) trace.Add(m); }, discoverySeconds = 1 })
 			{
 				hub.Start();
 
@@ -71,11 +73,15 @@ namespace SOLNOTEC.Tests
 				// Browse waited 2 s after its query, so the next one is not a duplicate.
 				dirigera.Link(new string[0]);
 
-				Assert.Contains("127.0.0.1:" + port, dirigera.Silent);
+				Assert.Contains(trace, m => m.StartsWith("SOLNOTECDirigera.find(") && m.EndsWith(", 127.0.0.1, " + port + ")"));
+
+				Assert.Contains($"SOLNOTECDirigera.find(127.0.0.1:{port}) discarded hub not validated", trace);
 
 				Assert.DoesNotContain(dirigera.Hubs, h => h.Port == port);
 
-				Assert.Contains(errors, m => m.Contains("127.0.0.1:" + port));
+				Assert.DoesNotContain("127.0.0.1:" + port, dirigera.Silent);
+
+				Assert.Equal(new[] { "No Dirigera hub found by console name or mDNS discovery." }, errors);
 			}
 		}
 	}

@@ -12,8 +12,8 @@ using Xunit;
 namespace SOLNOTEC.Tests
 {
 	/// <summary>
-	/// Linking browses mDNS, so these run alone: a hub stand-in browsed meanwhile would be named
-	/// in the link errors.
+	/// Linking browses mDNS, so these run alone: a hub stand-in browsed meanwhile would be tried
+	/// and discarded, slowing the link.
 	/// </summary>
 	[CollectionDefinition(nameof(PlatformTests), DisableParallelization = true)]
 	public class PlatformCollection
@@ -51,8 +51,7 @@ namespace SOLNOTEC.Tests
 				var tokens = (Dictionary<string, string>)typeof(SOLNOTECDirigera).GetField("tokens", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.dirigera);
 				Assert.Equal(new[] { "id token", "id2 tok=en" }, tokens.Select(t => t.Key + " " + t.Value));
 				Assert.Equal("id=token;id2=tok=en", host.dirigera.keys);
-				// Hub stand-ins that other test runs on this machine advertise are browsed and named first.
-				const string silent = @"No access nor keys for: (127\.0\.0\.1:\d+, )*127\.0\.0\.1, 127\.0\.0\.2; No Dirigera hubs found at the supplied addresses$";
+				const string silent = @"No access nor keys for: 127\.0\.0\.1, 127\.0\.0\.2; No Dirigera hubs found at the supplied addresses$";
 				var error = Assert.Single(errors);
 				Assert.Equal(CPLLCIO.devices, error.Key);
 				Assert.Matches(@"^Error: Invalid IP address\(es\)\.; " + silent, error.Value);

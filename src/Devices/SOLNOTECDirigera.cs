@@ -330,9 +330,6 @@ namespace SOLNOTEC.Devices
 					// negative.
 					services = bonjour.Browse (service, Math.Max (1, discoverySeconds));
 				}
-				// Cleared before the results are handled, so after this pass the list holds the
-				// silent hubs of this pass, browsed or configured.
-				lock (sync) silentList.Clear ();
 				foreach (var s in services)
 				{
 					find (s.Host ?? string.Empty, s.Address ?? string.Empty, s.Port > 0 ? s.Port : 8443);
@@ -341,6 +338,9 @@ namespace SOLNOTEC.Devices
 				lock (sync)
 				{
 					addresses = configured.ToList ();
+					// Cleared after the mDNS results are handled, so only entries added for
+					// configured addresses remain after this pass.
+					silentList.Clear ();
 				}
 				foreach (var address in addresses)
 				{
