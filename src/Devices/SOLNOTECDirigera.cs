@@ -691,7 +691,7 @@ namespace SOLNOTEC.Devices
 
 		public static string label (string pattern) => pattern switch
 		{
-			held => "longPress",
+			single => "singlePress", held => "longPress",
 			twice => "doublePress", _ => "unsupportedPress"
 		};
 
