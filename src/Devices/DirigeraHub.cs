@@ -157,7 +157,7 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Lock for the discovery.
 		/// </summary>
-		private readonly object _isSigningOnLock = new object();
+		private readonly object _discoverLock = new object();
 
 		/// <summary>
 		/// 
@@ -203,7 +203,7 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Names of the devices by their relation id, from the latest listing.
 		/// </summary>
-		private Dictionary<string, string> _supportedManufacturer = new Dictionary<string, string>();
+		private Dictionary<string, string> _relationNames = new Dictionary<string, string>();
 
 		/// <summary>
 		/// 
@@ -220,20 +220,20 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		/// <param name="owner">the Dirigera hub</param>
 		/// <param name="host">The host.</param>
-		/// <param name="sAddress">The address.</param>
+		/// <param name="address">The address.</param>
 		/// <param name="port">The port.</param>
-		internal DirigeraHub(SOLNOTECDirigera owner, string host, string sAddress, int port)
+		internal DirigeraHub(SOLNOTECDirigera owner, string host, string address, int port)
 		{
 			this._Owner = owner;
 
 			// Normalised the same way as in UpdateAddress, so host comparisons agree.
 			Host = (host ?? string.Empty).Trim().ToLowerInvariant();
 
-			Address = sAddress;
+			Address = address;
 
 			Port = port;
 
-			this._msgQueue = new PCQueue<string>(string.Format(ap.lm(-2000595610), (object)sAddress, (object)port), ThreadPriority.Normal, 100);
+			this._msgQueue = new PCQueue<string>(string.Format(ap.lm(-2000595610), address, port), ThreadPriority.Normal, 100);
 
 			this._msgQueue.onDequeued = this.dequeued;
 
@@ -487,7 +487,7 @@ namespace SOLNOTEC.Devices
 		private void buildHttpClient()
 		{
 
-			console?.Invoke(string.Format(ap.lm(-2000595957), (object)this.Address, (object)this.Port));
+			console?.Invoke(string.Format(ap.lm(-2000595957), this.Address, this.Port));
 
 
 			// Built under the client lock so no request in flight uses the disposed client. The
@@ -507,7 +507,7 @@ namespace SOLNOTEC.Devices
 					onException = this.Owner.onException
 				};
 
-				this._http.Link(string.Format(ap.lm(-2000593088), (object)this.Address, (object)this.Port), 5, ap.lm(-2000593031));
+				this._http.Link(string.Format(ap.lm(-2000593088), this.Address, this.Port), 5, ap.lm(-2000593031));
 				
 
 				// The bearer token is added only when signed; an empty key leaves the client
@@ -521,16 +521,16 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Setter for the hub from configuration.
 		/// </summary>
-		/// <param name="Host">mdns name</param>
+		/// <param name="host">mdns name</param>
 		/// <param name="address"></param>
 		/// <param name="port"></param>
-		internal void UpdateAddress(string Host, string address, int port)
+		internal void UpdateAddress(string host, string address, int port)
 		{
-			console?.Invoke(string.Format(ap.lm(-2000595923), (object)Host, (object)address, (object)port));
+			console?.Invoke(string.Format(ap.lm(-2000595923), host, address, port));
 
 			// The host is taken only once; later calls never replace it.
-			if ((this.Host == string.Empty) && (!string.IsNullOrEmpty(Host))) {
-				this.Host = Host.Trim().ToLowerInvariant();
+			if ((this.Host == string.Empty) && (!string.IsNullOrEmpty(host))) {
+				this.Host = host.Trim().ToLowerInvariant();
 			}
 
 
@@ -607,7 +607,7 @@ namespace SOLNOTEC.Devices
 					} else if (verb == ap.lm(-2000595047)) {
 						http.postNoResponse(uri, 1);
 					} else if (verb == ap.lm(-2000595070)) {
-						holder.text = http.postString(uri, (string)command, (string)null, ap.lm(-2000595057));
+						holder.text = http.postString(uri, (string)command, null, ap.lm(-2000595057));
 					} else {
 						holder.text = http.getString(uri, timeoutSeconds);
 					}
@@ -651,7 +651,7 @@ namespace SOLNOTEC.Devices
 			}
 
 
-			console?.Invoke(string.Format(ap.lm(-2000594964), (object)command, (object)this.Address, (object)holder.status));
+			console?.Invoke(string.Format(ap.lm(-2000594964), command, this.Address, holder.status));
 
 			if (holder.outcome == HttpOutcome.Refused) {
 
@@ -694,7 +694,7 @@ namespace SOLNOTEC.Devices
 		/// Sign in with a stored token, else start the pairing.
 		/// </summary>
 		/// <returns>success: the hub accepted a stored token, or a pairing code was received.</returns>
-		internal bool Activate(IEnumerable<string> env)
+		internal bool Activate(IEnumerable<string> tokens)
 		{
 
 			console?.Invoke(ap.lm(-2000595274)+ this.Address);
@@ -703,10 +703,10 @@ namespace SOLNOTEC.Devices
 
 				// Stored tokens are tried in order, and the first one the hub accepts with a hub
 				// id wins.
-				foreach (var variables in env) {
+				foreach (var token in tokens) {
 
 					// Try this stored token.
-					this.updateKey(variables);
+					this.updateKey(token);
 
 
 					// No need to interrupt the user if it still works.
@@ -729,7 +729,7 @@ namespace SOLNOTEC.Devices
 
 					// An Ok reply without a hub id does not count as signed in; the next token is
 					// tried.
-					if ((existing.outcome == HttpOutcome.Ok) && this.findHub(ConvertTokenToJson(existing.text))) {
+					if ((existing.outcome == HttpOutcome.Ok) && this.findHub(ParseJson(existing.text))) {
 						return true;
 					}
 
@@ -757,11 +757,11 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Try the stored tokens again, without asking for a new code.
 		/// </summary>
-		/// <param name="env">stored tokens</param>
+		/// <param name="tokens">stored tokens</param>
 		/// <returns>success: a stored token was accepted.</returns>
-		internal bool Reactivate(IEnumerable<string> env)
+		internal bool Reactivate(IEnumerable<string> tokens)
 		{
-			console?.Invoke(string.Format(ap.lm(-2000595246), (object)this.Address, (object)this._sawFailedMessage));
+			console?.Invoke(string.Format(ap.lm(-2000595246), this.Address, this._sawFailedMessage));
 
 
 			// Only worth it when the hub answered before and we are not signed.
@@ -777,15 +777,15 @@ namespace SOLNOTEC.Devices
 				this._sawFailedMessage = false;
 
 
-				foreach (var variables in env) {
+				foreach (var token in tokens) {
 
-					this.updateKey(variables);
+					this.updateKey(token);
 
 
 					HttpHolder existing = this.talk(ap.lm(-2000595187), ap.lm(-2000593042), null, 2);
 
 
-					if (existing.outcome == HttpOutcome.Ok && this.findHub(ConvertTokenToJson(existing.text))) {
+					if (existing.outcome == HttpOutcome.Ok && this.findHub(ParseJson(existing.text))) {
 						return true;
 					}
 
@@ -849,7 +849,7 @@ namespace SOLNOTEC.Devices
 
 				pairing = this.talk(ap.lm(-2000595187), ap.lm(-2000598648) + valueString, null, 1);
 
-				var code = pairing.outcome != HttpOutcome.Ok ? string.Empty : ConvertTokenToJson(pairing.text)?.Value<string>(ap.lm(-2000595389)) ?? string.Empty;
+				var code = pairing.outcome != HttpOutcome.Ok ? string.Empty : ParseJson(pairing.text)?.Value<string>(ap.lm(-2000595389)) ?? string.Empty;
 
 				if (code == string.Empty) {
 					console?.Invoke(ap.lm(-2000595219)+ this.Address + ap.lm(-2000594971)+ (pairing.status > 0 ? pairing.status.ToString() : pairing.reason));
@@ -889,12 +889,12 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Convert data to a json object.
 		/// </summary>
-		/// <param name="myHandler">string data</param>
+		/// <param name="text">string data</param>
 		/// <returns>a json object</returns>
-		private static JObject ConvertTokenToJson(string myHandler)
+		private static JObject ParseJson(string text)
 		{
 			try {
-				return string.IsNullOrWhiteSpace(myHandler) ? null : JToken.Parse(myHandler) as JObject;
+				return string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text) as JObject;
 			} catch (Exception) {
 				return null;
 			}
@@ -945,11 +945,11 @@ namespace SOLNOTEC.Devices
 
 			var holder = this.talk(ap.lm(-2000595070), ap.lm(-2000598728), value, 1);
 
-			var token = holder.outcome != HttpOutcome.Ok ? string.Empty : ConvertTokenToJson(holder.text)?.Value<string>(ap.lm(-2000598737)) ?? string.Empty;
+			var token = holder.outcome != HttpOutcome.Ok ? string.Empty : ParseJson(holder.text)?.Value<string>(ap.lm(-2000598737)) ?? string.Empty;
 
 			if (token == string.Empty) {
 
-				console?.Invoke(ap.lm(-2000598720)+ this.Address + ap.lm(-2000594971)+ (holder.status > 0 ? string.Format(ap.lm(-2000598661), (object)holder.status, (object)holder.text) : holder.reason));
+				console?.Invoke(ap.lm(-2000598720)+ this.Address + ap.lm(-2000594971)+ (holder.status > 0 ? string.Format(ap.lm(-2000598661), holder.status, holder.text) : holder.reason));
 
 
 				return false;
@@ -965,7 +965,7 @@ namespace SOLNOTEC.Devices
 
 
 			// Cheapest way to prove it.
-			this.findHub(ConvertTokenToJson(this.talk(ap.lm(-2000595187), ap.lm(-2000593042), null, 2).text));
+			this.findHub(ParseJson(this.talk(ap.lm(-2000595187), ap.lm(-2000593042), null, 2).text));
 
 
 			return true;
@@ -1018,7 +1018,7 @@ namespace SOLNOTEC.Devices
 			}
 
 
-			lock (this._isSigningOnLock) {
+			lock (this._discoverLock) {
 				try {
 
 					// Cleared so the next AttemptListenResume knows the socket has not opened
@@ -1034,9 +1034,9 @@ namespace SOLNOTEC.Devices
 					}
 
 
-					var tokenMessage = ConvertTokenToJson(reply.text);
+					var listing = ParseJson(reply.text);
 
-					if (tokenMessage == null) {
+					if (listing == null) {
 
 						return false;
 					}
@@ -1053,7 +1053,7 @@ namespace SOLNOTEC.Devices
 
 					bool wasUnknown = this.HubId == string.Empty;
 
-					this.findHub(tokenMessage[ap.lm(-2000598801)] as JObject);
+					this.findHub(listing[ap.lm(-2000598801)] as JObject);
 
 					// The hub id is saved the first time it becomes known.
 					if (wasUnknown && this.HubId != string.Empty) {
@@ -1061,34 +1061,34 @@ namespace SOLNOTEC.Devices
 					}
 
 
-                    List<JObject> response = (tokenMessage[ap.lm(-2000599015)] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+                    List<JObject> items = (listing[ap.lm(-2000599015)] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
 
 
 					// First pass: the name of each related device, so the second pass can name
 					// devices that have none. For a duplicate relation id, the first name wins.
-					Dictionary<string, string> manufacturers = new Dictionary<string, string>();
+					Dictionary<string, string> relationNames = new Dictionary<string, string>();
                     
-					foreach (JObject item in response) {
+					foreach (JObject item in items) {
 
-						string manufacturer = item.Value<string>(ap.lm(-2000599033)) ?? string.Empty;
+						string relationId = item.Value<string>(ap.lm(-2000599033)) ?? string.Empty;
 
 						string name = ((item[ap.lm(-2000598894)] as JObject)?.Value<string>(ap.lm(-2000598907)) ?? string.Empty).Trim();
 
 
-						if (manufacturer != string.Empty && name != string.Empty && !manufacturers.ContainsKey(manufacturer)) {
-							manufacturers[manufacturer] = name;
+						if (relationId != string.Empty && name != string.Empty && !relationNames.ContainsKey(relationId)) {
+							relationNames[relationId] = name;
 						}
 					}
 
-					this._supportedManufacturer = manufacturers;
+					this._relationNames = relationNames;
 
 
-					foreach (JObject item in response) {
+					foreach (JObject item in items) {
 						this.makeDevice(item, discovered);
 					}
 
 
-					foreach (JObject scene in (tokenMessage[ap.lm(-2000598986)] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()) {
+					foreach (JObject scene in (listing[ap.lm(-2000598986)] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>()) {
 						this.MakeScene(scene, discovered);
 					}
 
@@ -1164,8 +1164,8 @@ namespace SOLNOTEC.Devices
 			if (label == string.Empty) {
 
 				// Label fallback: related device name plus a suffix, else the model, else the id.
-				if (this._supportedManufacturer.TryGetValue(item.Value<string>(ap.lm(-2000599033)) ?? string.Empty, out var company)) {
-					label = (company + ap.lm(-2000594802) + (attributes.Value<string>(ap.lm(-2000598925)))).Trim();
+				if (this._relationNames.TryGetValue(item.Value<string>(ap.lm(-2000599033)) ?? string.Empty, out var relationName)) {
+					label = (relationName + ap.lm(-2000594802) + (attributes.Value<string>(ap.lm(-2000598925)))).Trim();
 				} else {
 					label = deviceModel != string.Empty ? deviceModel : id;
 				}
@@ -1219,18 +1219,18 @@ namespace SOLNOTEC.Devices
 				this.makeSensor(id, id, DirigeraSensorKind.environment, label, deviceModel, firmware, isReachable, attributes, discovered);
 			} else if (categoryID == ap.lm(-2000598254) || (categoryID == ap.lm(-2000598259) && (attributes.Value<string>(ap.lm(-2000598239))) == ap.lm(-2000598189))) {
 
-				string[] sensors = new string[] { ap.lm(-2000598208), ap.lm(-2000595528), ap.lm(-2000595542) };
+				string[] patterns = new string[] { ap.lm(-2000598208), ap.lm(-2000595528), ap.lm(-2000595542) };
 
-				for (int button = 0; button < sensors.Length; button++) {
+				for (int button = 0; button < patterns.Length; button++) {
 
-					string key = sensors[button];
+					string pattern = patterns[button];
 					
 					// Support switches.
-					string baseId = id + ap.lm(-2000596407) + key;
+					string baseId = id + ap.lm(-2000596407) + pattern;
 
 
-					if (this.GetOrAdd(baseId, () => new DirigeraButton(this, id, key)) is DirigeraButton remote) {
-						this.setupIdentity(remote, label + ap.lm(-2000594802) + DirigeraButton.label(key), remote.Model, firmware, isReachable, discovered);
+					if (this.GetOrAdd(baseId, () => new DirigeraButton(this, id, pattern)) is DirigeraButton remote) {
+						this.setupIdentity(remote, label + ap.lm(-2000594802) + DirigeraButton.label(pattern), remote.Model, firmware, isReachable, discovered);
 					}
 				}
 			}
@@ -1244,11 +1244,11 @@ namespace SOLNOTEC.Devices
 			}
 
 
-			string batteryManufacturer = item.Value<string>(ap.lm(-2000599033));
+			string relationId = item.Value<string>(ap.lm(-2000599033));
 
 			// Devices sharing a relation id share one battery sensor; the discovered check keeps
 			// it from being set up twice in one listing.
-			string batteryId = (string.IsNullOrEmpty(batteryManufacturer) ? id : batteryManufacturer) + ap.lm(-2000598166);
+			string batteryId = (string.IsNullOrEmpty(relationId) ? id : relationId) + ap.lm(-2000598166);
 
 
 			if (!discovered.Contains(batteryId)) {
@@ -1431,12 +1431,12 @@ namespace SOLNOTEC.Devices
 		/// <param name="device">io</param>
 		private void updateAvailable(SOLNOTECBaseDevice device)
 		{
-			IDirigeraDevice base_ = device as IDirigeraDevice;
+			IDirigeraDevice dirigeraDevice = device as IDirigeraDevice;
 
 
 			// Available only when the hub is online and, for hub devices, both present in the
 			// listing and reachable.
-			device.isAvailable = this.isOnline && (base_ == null || base_.isPresent && base_.isReachable);
+			device.isAvailable = this.isOnline && (dirigeraDevice == null || dirigeraDevice.isPresent && dirigeraDevice.isReachable);
 		}
 
 		/// <summary>
@@ -1506,7 +1506,7 @@ namespace SOLNOTEC.Devices
 
 					// On a failed link _socket stays null, so the next attempt builds a new
 					// client.
-					if (!client.Link(string.Format(ap.lm(-2000598307), (object)this.Address, (object)this.Port))) {
+					if (!client.Link(string.Format(ap.lm(-2000598307), this.Address, this.Port))) {
 						client.Dispose();
 
 
@@ -1611,7 +1611,7 @@ namespace SOLNOTEC.Devices
 
 			try {
 
-				var token = ConvertTokenToJson(message);
+				var token = ParseJson(message);
 
 				string type = token?.Value<string>(ap.lm(-2000599003)) ?? string.Empty;
 				
@@ -1772,13 +1772,13 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		/// <param name="url">end point</param>
 		/// <param name="value">attributes.</param>
-		/// <param name="tag">transition time, sent when above 0.</param>
-		internal void enqueue(string url, JObject value, long tag)
+		/// <param name="transition">transition time, sent when above 0.</param>
+		internal void enqueue(string url, JObject value, long transition)
 		{
-			console?.Invoke(string.Format(ap.lm(-2000597880), new object[]{ Address, url, (value)?.ToString(Formatting.None), tag }));
+			console?.Invoke(string.Format(ap.lm(-2000597880), new object[]{ Address, url, value?.ToString(Formatting.None), transition }));
 
 
-			this.enqueue(url, new Command { body = value, touched = tag, });
+			this.enqueue(url, new Command { body = value, transition = transition, });
 		}
 
 		/// <summary>
@@ -1847,7 +1847,7 @@ namespace SOLNOTEC.Devices
 						existing.body[property.Name] = property.Value;
 					}
 
-					existing.touched = patch.touched;
+					existing.transition = patch.transition;
 
 				} else {
 
@@ -1916,7 +1916,7 @@ namespace SOLNOTEC.Devices
 				var body = patch.body;
 
 
-				System.Nullable<bool> turnOn = body.Value<System.Nullable<bool>>(ap.lm(-2000597059));
+				bool? turnOn = body.Value<bool?>(ap.lm(-2000597059));
 
 				var path = ap.lm(-2000597082)+ url;
 
@@ -1931,7 +1931,7 @@ namespace SOLNOTEC.Devices
 
 				// Each group is sent as a separate patch, in this order, and only when its first
 				// key is pending. The third group carries two keys in one patch.
-				foreach(string[] l in new string[][]{
+				foreach(string[] group in new string[][]{
 					new string[]{ap.lm(-2000597032)},
 					new string[]{ap.lm(-2000597960)},
 					new string[]{ap.lm(-2000598005), ap.lm(-2000597935)},
@@ -1941,7 +1941,7 @@ namespace SOLNOTEC.Devices
 
 					// The transition time goes with the attribute patches only; on and off are
 					// built with 0, so they carry none.
-					if (body[l[0]] != null && talk(ap.lm(-2000595859), path, jsonUpdate(body, patch.touched, l), url) == false && isOnline == false) {
+					if (body[group[0]] != null && talk(ap.lm(-2000595859), path, jsonUpdate(body, patch.transition, group), url) == false && isOnline == false) {
 						return;
 					}
 				}
@@ -1951,8 +1951,8 @@ namespace SOLNOTEC.Devices
 					this.talk(ap.lm(-2000595859), path, jsonUpdate(body, 0L, new string[]{ ap.lm(-2000597059)}), url);
 				}
 
-			} catch(Exception qie) {
-				this.Owner.onException?.Invoke(ap.lm(-2000597045)+ url, qie);
+			} catch(Exception e) {
+				this.Owner.onException?.Invoke(ap.lm(-2000597045)+ url, e);
 			}
 		}
 
@@ -1960,12 +1960,12 @@ namespace SOLNOTEC.Devices
 		/// Build the patch for some of the attributes.
 		/// </summary>
 		/// <param name="message">all the attributes.</param>
-		/// <param name="used">transition time, added when above 0.</param>
+		/// <param name="transition">transition time, added when above 0.</param>
 		/// <param name="properties">the attributes to send.</param>
 		/// <returns>the patch.</returns>
-		private static JArray jsonUpdate(JObject message, long used, string[] properties)
+		private static JArray jsonUpdate(JObject message, long transition, string[] properties)
 		{
-			// Example: a message holding a = 1 and b = 2, with properties a and c and a used value
+			// Example: a message holding a = 1 and b = 2, with properties a and c and a transition
 			// of 300, gives one array element: a under the attributes key, and 300 under the
 			// transition key. c is skipped because it is absent.
 			var attributes = new JObject();
@@ -1976,15 +1976,13 @@ namespace SOLNOTEC.Devices
 			}
 
 
-			var wrap = new JObject();
+			var update = new JObject();
 			
-			wrap.Add(ap.lm(-2000598894), attributes);
-
-			JObject update = wrap;
+			update.Add(ap.lm(-2000598894), attributes);
 
 
-			if(used > 0L) {
-				update[ap.lm(-2000597017)] = used;
+			if(transition > 0L) {
+				update[ap.lm(-2000597017)] = transition;
 			}
 			return new JArray{ update };
 		}
@@ -1992,40 +1990,40 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Send the command to the hub, once more if there was no answer.
 		/// </summary>
-		/// <param name="change">the verb</param>
+		/// <param name="verb">the verb</param>
 		/// <param name="url">the url</param>
-		/// <param name="state">the data</param>
+		/// <param name="body">the data</param>
 		/// <param name="cmd">the queued url, to display</param>
 		/// <returns>success</returns>
-		private bool talk(string change, string url, JArray state, string cmd)
+		private bool talk(string verb, string url, JArray body, string cmd)
 		{
 			// A send with no answer is retried once. A second silence asks the owner to refresh.
-			var main = talk(change, url, state, 1);
+			var reply = talk(verb, url, body, 1);
 
 
-			if (main.outcome == HttpOutcome.NoAnswer && this.disposed == false) {
+			if (reply.outcome == HttpOutcome.NoAnswer && this.disposed == false) {
 
-				console?.Invoke(ap.lm(-2000594960)+ this.Address + ap.lm(-2000594971)+ main.reason + ap.lm(-2000597222)+ cmd + ap.lm(-2000597241));
+				console?.Invoke(ap.lm(-2000594960)+ this.Address + ap.lm(-2000594971)+ reply.reason + ap.lm(-2000597222)+ cmd + ap.lm(-2000597241));
 
 
-				main = talk(change, url, state, 1);
+				reply = talk(verb, url, body, 1);
 			}
 
 			// The gating is here, if that is done too late in the call chain then things will bite back.
-			Thread.Sleep(DirigeraHub.cCommandMs);
+			Thread.Sleep(cCommandMs);
 
 
 			// allowReregister is true here, so one refused command probes the hub before the token
 			// is thrown away.
-			if(this.checkReply(main, change + ap.lm(-2000594802) + cmd, true)) {
+			if(this.checkReply(reply, verb + ap.lm(-2000594802) + cmd, true)) {
 				return true;
 			}
 
 
-			console?.Invoke(ap.lm(-2000594960)+ this.Address + ap.lm(-2000594971)+ cmd + ap.lm(-2000597192)+ (state)?.ToString(Formatting.None) + ap.lm(-2000598426));
+			console?.Invoke(ap.lm(-2000594960)+ this.Address + ap.lm(-2000594971)+ cmd + ap.lm(-2000597192)+ body?.ToString(Formatting.None) + ap.lm(-2000598426));
 
 
-			if(main.outcome == HttpOutcome.NoAnswer && this.disposed == false) {
+			if(reply.outcome == HttpOutcome.NoAnswer && this.disposed == false) {
 				this.Owner.Refresh();
 			}
 			return false;
@@ -2059,7 +2057,7 @@ namespace SOLNOTEC.Devices
 			/// <summary>
 			/// Transition time, sent with attribute patches when above 0.
 			/// </summary>
-			public long touched;
+			public long transition;
 		}
 	}
 }
