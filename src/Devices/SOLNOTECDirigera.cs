@@ -8,7 +8,7 @@ namespace SOLNOTEC.Devices
 	using SOLNOTEC.BaseClass;
 	using SOLNOTEC.Support;
 
-	#region SOLNOTECDirigera + SOLNOTECDirigeraHub
+	#region SOLNOTECDirigera
 
 	public class SOLNOTECDirigera : SOLNOTECBaseActions
 	{
@@ -26,7 +26,7 @@ namespace SOLNOTEC.Devices
 		{
 			checkPolling.onTimedout = check;
 			pairPolling.onTimedout = resign;
-			pairPolling.minimum = 3;
+			pairPolling.minimum = cPairSeconds;
 		}
 
 		#endregion
@@ -90,8 +90,8 @@ namespace SOLNOTEC.Devices
 					onConsole = onConsole, onException = onException
 				})
 				{
-					// A port of zero or less falls back to 8443.
-					http.Link (string.Format ("http://{0}:{1}", address, port > 0 ? port : 8443), 5, "/v1/hub");
+					// A port of zero or less falls back to the default port.
+					http.Link (string.Format ("http://{0}:{1}", address, port > 0 ? port : DirigeraHub.defaultPort), 5, "/v1/hub");
 					http.AddBearerAuthentication (token ?? string.Empty);
 					http.getString ("checkLogin", 2);
 					// Success maps to true and Refused to false; any other outcome returns null,
@@ -190,8 +190,7 @@ namespace SOLNOTEC.Devices
 				if (hub.Key == string.Empty) tokens.Remove (hub.HubId);
 				else tokens [hub.HubId] = hub.Key;
 			}
-			var ks = keys;
-			onKeys? .Invoke (ks);
+			onKeys? .Invoke (keys);
 			// A missing key restarts the sign-in window and the three-second pairing poll.
 			if (hub.Key != string.Empty) return;
 			onInvalidToken? .Invoke ();
@@ -295,7 +294,7 @@ namespace SOLNOTEC.Devices
 		}
 
 		#endregion
-		#region Web Requests
+		#region Fields
 
 		private volatile bool disposed;
 
@@ -332,7 +331,7 @@ namespace SOLNOTEC.Devices
 				}
 				foreach (var s in services)
 				{
-					find (s.Host ?? string.Empty, s.Address ?? string.Empty, s.Port > 0 ? s.Port : 8443);
+					find (s.Host ?? string.Empty, s.Address ?? string.Empty, s.Port > 0 ? s.Port : DirigeraHub.defaultPort);
 				}
 				List<string> addresses;
 				lock (sync)
@@ -345,9 +344,9 @@ namespace SOLNOTEC.Devices
 				foreach (var address in addresses)
 				{
 					var p = address.Split (new char [] { ':' });
-					var h = 8443;
-					if (p.Length > 1) int.TryParse (p [1], out h);
-					find (string.Empty, p [0], h > 0 ? h : 8443);
+					var port = DirigeraHub.defaultPort;
+					if (p.Length > 1) int.TryParse (p [1], out port);
+					find (string.Empty, p [0], port > 0 ? port : DirigeraHub.defaultPort);
 				}
 			}
 			catch (Exception e)
@@ -356,29 +355,29 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		void find (string hubID, string a, int port)
+		void find (string host, string address, int port)
 		{
-			onConsole? .Invoke ($"SOLNOTECDirigera.find({hubID}, {a}, {port})");
-			if (a == string.Empty) return;
-			var address = (hubID ?? string.Empty).Trim ().ToLowerInvariant ();
+			onConsole? .Invoke ($"SOLNOTECDirigera.find({host}, {address}, {port})");
+			if (address == string.Empty) return;
+			var hostName = (host ?? string.Empty).Trim ().ToLowerInvariant ();
 			DirigeraHub found;
-			// Matches by hub ID first, then by address; a known hub only has its address and port
+			// Matches by host first, then by address; a known hub only has its address and port
 			// updated.
-			lock (sync) found = hubList.FirstOrDefault (h => address != string.Empty && h.Host == address) ?? hubList.FirstOrDefault (h => h.Address == a);
+			lock (sync) found = hubList.FirstOrDefault (h => hostName != string.Empty && h.Host == hostName) ?? hubList.FirstOrDefault (h => h.Address == address);
 			if (found != null)
 			{
-				found.UpdateAddress (address, a, port);
+				found.UpdateAddress (hostName, address, port);
 				return;
 			}
 			// The new hub is validated outside sync; the ID is checked again under the lock
 			// because another find may have added the same hub at a different address.
-			var hub = new DirigeraHub (this, address, a, port);
+			var hub = new DirigeraHub (this, hostName, address, port);
 			hub.updateConsole (onConsole);
 			var validated = hub.Activate (unassignedTokens ());
 			DirigeraHub foundID = null;
 			lock (sync)
 			{
-				if (! validated) silentList.Add (port == 8443 ? a : $"{a}:{port}");
+				if (! validated) silentList.Add (port == DirigeraHub.defaultPort ? address : $"{address}:{port}");
 				else
 				{
 					foundID = hubList.FirstOrDefault (h => h.HubId == hub.HubId);
@@ -388,9 +387,9 @@ namespace SOLNOTEC.Devices
 			// A hub that is unvalidated, a duplicate or found after dispose is discarded, and the
 			// existing duplicate takes the new address.
 			if (validated && foundID == null && ! disposed) return;
-			onConsole? .Invoke ($"SOLNOTECDirigera.find({a}:{port}) discarded hub {(validated ? "duplicate" : "not validated")}");
+			onConsole? .Invoke ($"SOLNOTECDirigera.find({address}:{port}) discarded hub {(validated ? "duplicate" : "not validated")}");
 			hub.Dispose ();
-			foundID? .UpdateAddress (address, a, port);
+			foundID? .UpdateAddress (hostName, address, port);
 		}
 
 		static bool isValidAddress (string address)
@@ -499,7 +498,7 @@ namespace SOLNOTEC.Devices
 	}
 
 	#endregion
-	#region SOLNOTECDirigeraBlindController
+	#region DirigeraBlind
 
 	public class DirigeraBlind : SOLNOTECCoverDevice, IDirigeraDevice
 	{
@@ -677,7 +676,7 @@ namespace SOLNOTEC.Devices
 
 		#endregion
 
-		#region DirigeraDevice Properties
+		#region IDirigeraDevice Properties
 
 		public DirigeraHub Hub { get; private set; }
 
