@@ -42,9 +42,9 @@ namespace SOLNOTEC.Devices
             DirigeraHub hub,
             string id,
             string deviceId,
-            DirigeraSensorKind dk) : base()
+            DirigeraSensorKind kind) : base()
         {
-            Kind = dk;
+            Kind = kind;
 
             _Hub = hub;
 
@@ -69,7 +69,7 @@ namespace SOLNOTEC.Devices
             isInitialized = true;
 
             // Motion and environment sensors get no TextOn or TextOff, so both stay null.
-            switch (dk)
+            switch (kind)
             {
                 case DirigeraSensorKind.motion:
                     Model = Constants.strModelMotion;

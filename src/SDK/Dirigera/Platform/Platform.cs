@@ -133,7 +133,7 @@ namespace SOLNOTEC.SDK.Dirigera.Platform
 					lock ( this.coreUpdateLock )
 						this.processingLinkedPending = true;
 					List<string> insufficient;
-					List<string> signedIn;
+					List<string> silent;
 					List<DirigeraHub> foundHubs;
 					string message;
 					try
@@ -148,7 +148,7 @@ namespace SOLNOTEC.SDK.Dirigera.Platform
 						}
 						// Commas, semicolons and spaces all separate addresses, and empty entries
 						// are dropped, so "a, b;;c" gives a, b and c.
-						IEnumerable<string> ipAddresses = from x in this.Io.getString ( CPLLCIO.devices ).Split ( new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries ) select x;
+						IEnumerable<string> ipAddresses = this.Io.getString ( CPLLCIO.devices ).Split ( new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries );
 						this.hub.Link ( ipAddresses );
 					}
 					finally
@@ -169,18 +169,18 @@ namespace SOLNOTEC.SDK.Dirigera.Platform
 					// stops on shutdown.
 					while ( reconnect && unsignedHubs.Count > 0 && !this.shuttingDown && DateTime.UtcNow < signInDeadline )
 					{
-						System.Threading.Thread.Sleep ( 2000 );
+						Thread.Sleep ( 2000 );
 						unsignedHubs = this.hub.SignIn ();
 					}
-					signedIn = this.hub.Silent;
+					silent = this.hub.Silent;
 					insufficient = new List<string> ();
-					if ( signedIn.Count > 0 )
-						insufficient.Add ( "No access nor keys for: " + string.Join ( ", ", signedIn ) );
+					if ( silent.Count > 0 )
+						insufficient.Add ( "No access nor keys for: " + string.Join ( ", ", silent ) );
 					if ( foundHubs.Count == 0 )
 						insufficient.Add ( "No Dirigera hubs found at the supplied addresses" );
 					else if ( unsignedHubs.Count > 0 )
 						insufficient.Add ( "You haven't authorized the connection to Dirigera hub(s): Press the Action Button on take effect. Try again within a minute (" + this.hub.pressText ( unsignedHubs ) ) ;
-					message = insufficient.Count == 0 ? null : string.Join ( "; ", ( IEnumerable<string> ) insufficient );
+					message = insufficient.Count == 0 ? null : string.Join ( "; ", insufficient );
 					// Full success ends here and schedules no retry.
 					if ( message == null ) {
 						linkDone();
