@@ -134,9 +134,9 @@ namespace SOLNOTEC.License
 
 			foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { _debug, _fullDebug })
 			{
-				flag.onException = (string m, Exception e) => debugException(m, e);
+				flag.onException = debugException;
 
-				flag.onChanged = (bool dbg) => isOnChanged();
+				flag.onChanged = isOnChanged;
 
 				flag.Start();
 			}
@@ -147,9 +147,9 @@ namespace SOLNOTEC.License
 
 			_alsoOnTimer.lowPriority = false;
 
-			_alsoOnTimer.onException = (string m, Exception e) => isOnChanged(m, e);
+			_alsoOnTimer.onException = debugException;
 
-			_alsoOnTimer.onTimedout = () => alsoOnChanged();
+			_alsoOnTimer.onTimedout = alsoOnChanged;
 
 			_alsoOnTimer.Start(30);
 
@@ -228,14 +228,9 @@ namespace SOLNOTEC.License
             onException?.Invoke(m, e);
         }
 
-        private void isOnChanged(bool obj)
+        private void isOnChanged(bool isSet)
         {
             isOnChanged();
-        }
-
-        private void isOnChanged(string s, Exception e)
-        {
-            onException?.Invoke(s, e);
         }
 
         private void showLogMessage(string message)
